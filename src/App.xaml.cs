@@ -40,7 +40,7 @@ namespace EvveVex
 
             _sentryDisposable = SentrySdk.Init(options =>
             {
-                options.Dsn = "YOUR_SENTRY_DSN";
+                options.Dsn = System.Configuration.ConfigurationManager.AppSettings["SentryDsn"] ?? "";
                 options.Debug = false; // Set to true for debugging
                 options.AutoSessionTracking = true;
                 options.Release = $"com.privivel.EvveVex@{versionString}";

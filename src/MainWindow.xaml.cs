@@ -319,15 +319,9 @@ namespace EvveVex
                 return;
             }
 
-            var wizard = new iPhoneBackupWizard();
-            var result2 = wizard.ShowDialog();
-
-            if (result2 == true && wizard.BackupPath != null)
-            {
-                // The wizard's backup is extracted with isEncrypted false, so no password is asked
-                // for here.
-                ExtractBackup(wizard.BackupPath, false);
-            }
+            // The same wizard as the home screen's, which reads the new backup's encryption flag
+            // before extracting it.
+            BackupiPhone_Click(sender, e);
         }
 
         private void ExtractBackupManually()
@@ -1046,10 +1040,18 @@ namespace EvveVex
 
         /// <summary>
         /// Builds every conversation in the current list, which is filtered by search, into one
-        /// PDF, loading all messages on the UI thread first. This handler has no licence check.
+        /// PDF, loading all messages on the UI thread first. Like the current-conversation export,
+        /// it is for Pro users only.
         /// </summary>
         private void ExportAllToPDF_Click(object sender, RoutedEventArgs e)
         {
+            if (!LicenseManager.IsPro())
+            {
+                // Shows the same upgrade prompt and writes nothing.
+                ExportCurrentToPDF_Click(sender, e);
+                return;
+            }
+
             if (_conversations.Count == 0)
             {
                 MessageBox.Show(

@@ -8,12 +8,6 @@ using System.Security.Cryptography;
 
 namespace EvveVex.Services
 {
-    public enum LicenseStatus
-    {
-        Free,
-        Pro
-    }
-
     /// <summary>
     /// MaxDevices defaults to 2 when the server does not send a limit. Only the Pro status makes a
     /// licence valid, whatever the other fields hold.

@@ -37,6 +37,11 @@ public class PdfGenerator
         // QuestPDF refuses to generate documents until a license type is set, so this runs before
         // any Document.Create call.
         QuestPDF.Settings.License = LicenseType.Community;
+        // Fonts come from the system, and a missing family or glyph (emoji) falls back instead of
+        // stopping the export.
+        QuestPDF.Settings.UseSystemFonts = true;
+        QuestPDF.Settings.ThrowOnMissingFontFamilies = false;
+        QuestPDF.Settings.ThrowOnMissingTextGlyphs = false;
     }
 
     public void GeneratePdf(Conversation conversation, List<Message> messages, string outputPath)

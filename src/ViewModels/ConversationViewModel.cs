@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using LicenseManager = EvveVex.Services.LicenseManager;
 
 namespace EvveVex.ViewModels
 {

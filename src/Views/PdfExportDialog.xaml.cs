@@ -1,4 +1,4 @@
-using EvveVex.Services.PdfGenerator;
+using static EvveVex.Services.PdfGenerator;
 using System;
 using System.Windows;
 using System.Windows.Controls;
