@@ -229,6 +229,8 @@ public sealed class TemporaryHome : IDisposable
     public TemporaryHome()
     {
         Folder = Fixtures.NewFolder();
+        // GetFolderPath gives an empty path for a folder that does not exist.
+        Directory.CreateDirectory(Path.Combine(Folder, ".config"));
         Environment.SetEnvironmentVariable("HOME", Folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
     }
