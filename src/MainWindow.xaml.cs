@@ -827,13 +827,13 @@ namespace EvveVex
                     EmptyMessageText.Visibility = Visibility.Visible;
 
                     System.Console.WriteLine($"❌ Failed to load conversation:");
-                    System.Console.WriteLine($"   Conversation: {conversation.Participants}");
+                    System.Console.WriteLine($"   Conversation: {conversation.DisplayName}");
                     System.Console.WriteLine($"   ID: '{conversation.Id}'");
                     System.Console.WriteLine($"   Error: {ex.Message}");
                     System.Console.WriteLine($"   Stack trace: {ex.StackTrace}");
 
                     MessageBox.Show(
-                        $"Failed to load messages for:\n{conversation.Participants}\n\n{ex.Message}",
+                        $"Failed to load messages for:\n{conversation.DisplayName}\n\n{ex.Message}",
                         "Error Loading Conversation",
                         MessageBoxButton.OK,
                         MessageBoxImage.Error);

@@ -16,6 +16,9 @@ namespace PListNet
     {
     }
 
+    /// <summary>
+    /// Dates are given in local time, as the app shows and compares them with DateTime.Now.
+    /// </summary>
     public static class PList
     {
         /// <summary>
@@ -30,7 +33,7 @@ namespace PListNet
             NSString text => new StringNode(text.Content),
             NSNumber number when number.isBoolean() => new BooleanNode(number.ToBool()),
             NSNumber number when number.isInteger() => new IntegerNode(number.ToLong()),
-            NSDate date => new DateNode(date.Date),
+            NSDate date => new DateNode(date.Date.ToLocalTime()),
             NSData data => new DataNode(data.Bytes),
             UID uid => new UidNode(uid.ToUInt64()),
             _ => new PNode()
