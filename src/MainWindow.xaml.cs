@@ -418,7 +418,8 @@ namespace EvveVex
                 {
                     // Create decryptor
                     progressDialog.UpdateStatus("Initializing backup decryptor...", "");
-                    var decryptor = new BackupDecryptor(backupPath, password);
+                    // The using also disposes the decryptor when a step below throws.
+                    using var decryptor = new BackupDecryptor(backupPath, password);
                     decryptor.Initialize();
 
                     // Create temp directory
@@ -452,6 +453,10 @@ namespace EvveVex
                     catch
                     {
                         System.Console.WriteLine("⚠️ AddressBook.sqlitedb not found in backup");
+                        // An earlier backup's contacts file in this folder would be auto-loaded
+                        // for this one; the pool is cleared so the file can be deleted.
+                        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+                        File.Delete(addressBookPath);
                         addressBookPath = string.Empty;
                     }
 
@@ -723,8 +728,7 @@ namespace EvveVex
 
         /// <summary>
         /// This is async void and fires again whenever the selection changes, including being set
-        /// to null. A second selection made before the first load finishes can finish out of order
-        /// and overwrite the current conversation.
+        /// to null. A load that finishes after another conversation was selected is dropped.
         /// </summary>
         private async void ConversationsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -793,6 +797,13 @@ namespace EvveVex
                     });
 
                     System.Console.WriteLine($"   ✅ Loaded {messages.Count} total messages from {chatIDStrings.Length} conversation(s)");
+
+                    // A conversation selected during the load has its own load; this result is
+                    // dropped so it cannot replace that one.
+                    if (ConversationsList.SelectedItem is Models.Conversation selected && selected != conversation)
+                    {
+                        return;
+                    }
 
                     // Store current conversation and messages for export
                     _currentConversation = conversation;

@@ -30,9 +30,10 @@ namespace EvveVex.Services
 
         public void Dispose()
         {
-            // The connection must be closed before the temporary database is deleted, or the
-            // delete can fail while SQLite still holds the file.
+            // The connection must be closed, and its pool cleared, before the temporary database
+            // is deleted, or the delete can fail while SQLite still holds the file.
             _manifestConnection?.Close();
+            if (_manifestConnection != null) SqliteConnection.ClearPool(_manifestConnection);
             _manifestConnection?.Dispose();
 
             // Clean up temporary decrypted manifest file
@@ -1008,19 +1009,30 @@ namespace EvveVex.Services
                                 Console.WriteLine($"   🔑 Final wrapped key: {wrappedKey.Length} bytes");
                                 
                                 // Unwrap the per-file key using the protection class key
+                                // A key that cannot be unwrapped fails the extraction, so the
+                                // still-encrypted bytes are never written out as the file.
                                 if (protectionClass >= 0 && _protectionClassKeys.ContainsKey(protectionClass))
                                 {
-                                    decryptedKey = UnwrapKey(wrappedKey, _protectionClassKeys[protectionClass]);
+                                    try
+                                    {
+                                        decryptedKey = UnwrapKey(wrappedKey, _protectionClassKeys[protectionClass]);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        throw new BackupException($"Failed to unwrap the key of {relativePath}: {ex.Message}", ex);
+                                    }
                                     Console.WriteLine($"   🔐 File is encrypted (protection class {protectionClass})");
                                 }
                                 else
                                 {
                                     Console.WriteLine($"   ⚠️ Cannot unwrap: protectionClass={protectionClass}, have key={_protectionClassKeys.ContainsKey(protectionClass)}");
+                                    throw new BackupException($"Cannot decrypt {relativePath}: no key for protection class {protectionClass}");
                                 }
                             }
                             else
                             {
                                 Console.WriteLine($"   ⚠️ Failed to extract wrapped key from EncryptionKey field");
+                                throw new BackupException($"Cannot decrypt {relativePath}: its EncryptionKey could not be read");
                             }
                         }
                         else
@@ -1029,7 +1041,7 @@ namespace EvveVex.Services
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not BackupException)
                 {
                     Console.WriteLine($"   ⚠️ Warning: Could not parse file metadata: {ex.Message}");
                     // Continue without per-file key - file might not be encrypted

@@ -718,6 +718,12 @@ namespace EvveVex.Services
             Console.WriteLine($"   To: {destinationPath}");
             Console.WriteLine($"   Deleting {deletedMessageIDs.Count} messages");
 
+            // Choosing the original as the destination would delete it below before the copy.
+            if (string.Equals(Path.GetFullPath(originalPath), Path.GetFullPath(destinationPath), StringComparison.OrdinalIgnoreCase))
+            {
+                throw new IOException("The edited copy cannot replace the original database. Choose another file.");
+            }
+
             // Copy the original database to the destination
             if (File.Exists(destinationPath))
             {
@@ -754,10 +760,10 @@ namespace EvveVex.Services
                             }
                             catch (Exception ex)
                             {
-                                // A failed delete is logged and skipped; the transaction still
-                                // commits the others, so deletedCount counts only successful
-                                // deletes.
+                                // A failed delete is logged and rethrown, so the transaction
+                                // rolls back and the caller reports the failure.
                                 Console.WriteLine($"⚠️ Failed to delete message {messageID}: {ex.Message}");
+                                throw;
                             }
                         }
                     }

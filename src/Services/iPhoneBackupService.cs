@@ -161,7 +161,18 @@ namespace EvveVex.Services
                     // Try to set a temporary password - if backup encryption is enabled already,
                     // this will fail or we can detect it
                     await mb2.SetBackupPassword("__test_password_check__");
-                    await mb2.RemoveBackupPassword("__test_password_check__");
+                    try
+                    {
+                        await mb2.RemoveBackupPassword("__test_password_check__");
+                    }
+                    catch
+                    {
+                        // The probe password is on the device now; it is removed over a new
+                        // connection, so the device is not left encrypted with it.
+                        using var retryLockdown = MobileDevice.CreateUsingUsbmux(udid);
+                        using var retryMb2 = new Mobilebackup2Service(retryLockdown);
+                        await retryMb2.RemoveBackupPassword("__test_password_check__");
+                    }
 
                     Console.WriteLine($"✅ No backup encryption enabled");
                     return false;

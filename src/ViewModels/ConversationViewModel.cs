@@ -77,7 +77,7 @@ namespace EvveVex.ViewModels
             }
         }
 
-        public bool HasMessages => _messages.Count == 0;
+        public bool HasMessages => _messages.Count > 0;
 
         public bool ShowMedia
         {

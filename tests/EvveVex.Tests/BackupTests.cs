@@ -98,6 +98,20 @@ public class BackupTests
         Assert.Contains(error, Assert.Throws<BackupDecryptor.BackupException>(decryptor.Initialize).Message);
     }
 
+    [Theory]
+    [InlineData(4, "Failed to unwrap")]
+    [InlineData(5, "no key for protection class 5")]
+    public void AFileWhoseKeyCannotBeUnwrappedIsNotWrittenOut(int fileClass, string error)
+    {
+        var backup = Fixtures.Backup(Fixtures.NewFolder(), "00008030-0001", DateTime.UtcNow, new() { ["Library/SMS/sms.db"] = new byte[] { 1, 2, 3 } }, "secret", fileClass);
+        var output = Path.Combine(Fixtures.NewFolder(), "sms.db");
+
+        using var decryptor = new BackupDecryptor(backup, "secret");
+        decryptor.Initialize();
+        Assert.Contains(error, Assert.Throws<BackupDecryptor.BackupException>(() => decryptor.ExtractFile("Library/SMS/sms.db", output)).Message);
+        Assert.False(File.Exists(output));
+    }
+
     [Fact]
     public void FolderWithoutManifestIsNoBackup()
     {

@@ -97,6 +97,7 @@ public class ConversationTests
         Assert.Equal(new[] { "Jane Doe", "Jane Doe", "Me" }, messages.Select(m => m.Sender));
         var viewModel = new ConversationViewModel();
         viewModel.LoadConversation(jane, messages, db);
+        Assert.True(viewModel.HasMessages);
         Assert.All(viewModel.DisplayMessages, m => Assert.False(m.ShowSender));
 
         var group = conversations.Single(c => c.Id == "3");
@@ -147,6 +148,8 @@ public class ConversationTests
         DatabaseManager.SaveEditedCopy(viewModel.DatabasePath!, copy, viewModel.GetAllDeletedMessageIDs());
         Assert.Equal(7, Fixtures.Count(db, "message"));
         Assert.Equal(6, Fixtures.Count(copy, "message"));
+        Assert.Throws<IOException>(() => DatabaseManager.SaveEditedCopy(db, db, viewModel.GetAllDeletedMessageIDs()));
+        Assert.Equal(7, Fixtures.Count(db, "message"));
         var reopened = new DatabaseManager();
         var editedJane = reopened.LoadDatabase(copy, null, contacts).Single(c => c.Id == "2+1");
         Assert.Equal(new long[] { 1, 2 }, Open(reopened, editedJane).Select(m => m.Id));

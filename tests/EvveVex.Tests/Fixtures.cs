@@ -124,9 +124,11 @@ public static class Fixtures
     /// A device backup folder: Info.plist, Manifest.plist, Manifest.db and each file under its
     /// hashed name. With a password, the backup is encrypted as devices encrypt it: a keybag whose
     /// class key is wrapped with the key derived from the password, Manifest.db encrypted with the
-    /// ManifestKey, and each file with its own key kept in its NSKeyedArchiver metadata.
+    /// ManifestKey, and each file with its own key kept in its NSKeyedArchiver metadata. The keybag
+    /// holds classes 3 and 4; each file's key is wrapped with class 3's key, and its metadata
+    /// names fileClass.
     /// </summary>
-    public static string Backup(string parent, string udid, DateTime lastBackup, Dictionary<string, byte[]> files, string? password = null)
+    public static string Backup(string parent, string udid, DateTime lastBackup, Dictionary<string, byte[]> files, string? password = null, int fileClass = 3)
     {
         var folder = Path.Combine(parent, udid);
         Directory.CreateDirectory(folder);
@@ -144,7 +146,8 @@ public static class Fixtures
             var passwordKey = Rfc2898DeriveBytes.Pbkdf2(intermediate, salt, 5, HashAlgorithmName.SHA1, 32);
             classKey = RandomNumberGenerator.GetBytes(32);
             var keyBag = Tlv("DPSL", dpsl).Concat(Tlv("DPIC", BigEndian(10))).Concat(Tlv("SALT", salt))
-                .Concat(Tlv("ITER", BigEndian(5))).Concat(Tlv("CLAS", BigEndian(3))).Concat(Tlv("WPKY", WrapKey(passwordKey, classKey)));
+                .Concat(Tlv("ITER", BigEndian(5))).Concat(Tlv("CLAS", BigEndian(3))).Concat(Tlv("WPKY", WrapKey(passwordKey, classKey)))
+                .Concat(Tlv("CLAS", BigEndian(4))).Concat(Tlv("WPKY", WrapKey(passwordKey, RandomNumberGenerator.GetBytes(32))));
             manifest.Add("BackupKeyBag", keyBag.ToArray());
         }
 
@@ -153,7 +156,7 @@ public static class Fixtures
         foreach (var (relativePath, content) in files)
         {
             var fileId = Convert.ToHexString(SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(relativePath))).ToLowerInvariant();
-            var metadata = new NSDictionary { { "ProtectionClass", 3 } };
+            var metadata = new NSDictionary { { "ProtectionClass", fileClass } };
             var objects = new NSArray(new NSString("$null"), metadata);
             var stored = content;
             if (classKey != null)
